@@ -125,7 +125,7 @@ namespace Ralverix.Security
             }
             Verified = true;
         }
-        internal bool TryReuse(CancellationToken cancel, int requiredPeerPid = 0, int excludedPeerPid = 0)
+        internal bool TryReuse(CancellationToken cancel, int requiredPeerPid = 0, int excludedPeerPid = 0, int replyTimeoutMs = 1500)
         {
             // A peer that is both required and excluded can never match, so this returns false
             // without enumerating processes.
@@ -159,7 +159,7 @@ namespace Ralverix.Security
                         // 64.
                         var request = new byte[96]; Buffer.BlockCopy(nonce, 0, request, 0, 32); Buffer.BlockCopy(ManifestKey, 0, request, 32, 32); Buffer.BlockCopy(IdentityKey, 0, request, 64, 32);
                         pipe.Write(request, 0, request.Length);
-                        var reply = ReadExact(pipe, 97, 1500);
+                        var reply = ReadExact(pipe, 97, replyTimeoutMs);
                         // Reply layout, 97 bytes: status byte 1 at 0, then the echoed nonce,
                         // ManifestKey and IdentityKey; the fresh nonce stops an old reply from
                         // being replayed.
@@ -218,7 +218,7 @@ namespace Ralverix.Security
             var clock = Stopwatch.StartNew(); var data = new byte[count]; var offset = 0;
             while (offset < count)
             {
-                // The timeout is shared by all reads: 1500 ms covers the whole reply, not each
+                // The timeout is shared by all reads: it covers the whole reply, not each
                 // chunk.
                 var remaining = timeout - (int)clock.ElapsedMilliseconds;
                 if (remaining <= 0) throw new TimeoutException();
