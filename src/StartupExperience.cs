@@ -43,11 +43,17 @@ namespace Ralverix.Update
         }
 
         /// <summary>
-        /// Posts to the window's thread and never waits for it; a closed window ignores the call.
+        /// Runs on the window's thread, waiting for it only when asked; a closed window ignores
+        /// the call.
         /// </summary>
-        private void Post(Action action)
+        private void Post(Action action, bool wait = false)
         {
-            try { if (window.IsHandleCreated) window.BeginInvoke(action); }
+            try
+            {
+                if (!window.IsHandleCreated) return;
+                if (wait) window.Invoke(action);
+                else window.BeginInvoke(action);
+            }
             catch (InvalidOperationException) { }
         }
 
@@ -69,7 +75,7 @@ namespace Ralverix.Update
         public void HideForHandoff()
         {
             handedOff = true;
-            Post(window.Hide);
+            Post(window.Hide, true);
         }
 
         public void Dispose()
