@@ -17,11 +17,6 @@ namespace Ralverix.Update.Tests
         public EngineTests() { Directory.CreateDirectory(root); }
         public void Dispose() { feed.Dispose(); Directory.Delete(root, true); }
 
-        private Dictionary<string, byte[]> Version1()
-        {
-            return TestFeed.Files("Client/Ralverix.Client.exe", "client", "GameData/world.dat", world, "GameData/old.dat", "old", "GameData/kept.dat", "kept");
-        }
-
         // As Program runs it, with the prerequisites check left to its own tests.
         private UpdateResult Run(Action<ProgressInfo> report = null, CancellationToken cancel = default(CancellationToken), Uri uri = null)
         {
@@ -33,7 +28,7 @@ namespace Ralverix.Update.Tests
         [Fact]
         public void UpdateInstallsReusesUnchangedChunksAndRemovesDroppedFiles()
         {
-            feed.Publish(1, Version1());
+            feed.Publish(1, TestFeed.Files("Client/Ralverix.Client.exe", "client", "GameData/world.dat", world, "GameData/old.dat", "old", "GameData/kept.dat", "kept"));
             UpdateResult first = Run();
             Assert.Equal(5, first.downloaded);
             Assert.Equal(world, File.ReadAllBytes(Path.Combine(root, "GameData/world.dat")));
