@@ -498,7 +498,7 @@ namespace Ralverix.Update
                     }
                     if (data == null)
                     {
-                        Report("İndiriliyor: " + asset.path + " — " + Format.Bytes(result.bytes), percent);
+                        Report("İndiriliyor: " + asset.path + " – " + Format.Bytes(result.bytes), percent);
                         data = GetChunk(chunk);
                     }
                     outFile.Write(data, 0, data.Length); written += data.Length;

@@ -73,6 +73,16 @@ namespace Ralverix.Update.Tests
             Assert.Equal("a", Installed("GameData/a.dat"));
         }
 
+        [Fact]
+        public void RunIsRefusedWhileAnotherUpdaterHoldsTheLock()
+        {
+            feed.Publish(1, TestFeed.Files("Client/Ralverix.Client.exe", "client"));
+            var engine = new Engine(root, TestFeed.PublicKey, null, CancellationToken.None, feed.Uri);
+            using (new FileStream(Path.Combine(root, ".update/update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                Assert.Throws<UpdateAlreadyRunningException>(() => engine.Run(false));
+            Assert.False(File.Exists(Path.Combine(root, "Client/Ralverix.Client.exe")));
+        }
+
         private Chunk PartialChunk()
         {
             Chunk chunk = feed.Publish(1, TestFeed.Files("Client/Ralverix.Client.exe", "client")).files[0].chunks[0];

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Ralverix.Update;
 using Xunit;
 
@@ -19,6 +20,25 @@ namespace Ralverix.Update.Tests
                 Assert.False(File.Exists(Path.Combine(root, "Ralverix.exe")));
             }
             finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void OneStartupInstancePerFolder()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "ralverix-" + Guid.NewGuid().ToString("N"));
+            using (var held = new ManualResetEventSlim())
+            using (var release = new ManualResetEventSlim())
+            {
+                // The mutex belongs to the thread that took it, as in a first startup's process.
+                var first = new Thread(() => { using (var owner = new StartupInstance(root)) { Assert.True(owner.IsOwner); held.Set(); release.Wait(); } });
+                first.Start();
+                held.Wait();
+                using (var same = new StartupInstance(root)) Assert.False(same.IsOwner);
+                using (var other = new StartupInstance(root + "-other")) Assert.True(other.IsOwner);
+                release.Set();
+                first.Join();
+            }
+            using (var next = new StartupInstance(root)) Assert.True(next.IsOwner);
         }
 
         [Fact]
