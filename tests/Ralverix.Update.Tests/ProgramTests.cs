@@ -30,9 +30,11 @@ namespace Ralverix.Update.Tests
             using (var release = new ManualResetEventSlim())
             {
                 // The mutex belongs to the thread that took it, as in a first startup's process.
-                var first = new Thread(() => { using (var owner = new StartupInstance(root)) { Assert.True(owner.IsOwner); held.Set(); release.Wait(); } });
+                bool firstOwner = false;
+                var first = new Thread(() => { using (var owner = new StartupInstance(root)) { firstOwner = owner.IsOwner; held.Set(); release.Wait(); } });
                 first.Start();
                 held.Wait();
+                Assert.True(firstOwner);
                 using (var same = new StartupInstance(root)) Assert.False(same.IsOwner);
                 using (var other = new StartupInstance(root + "-other")) Assert.True(other.IsOwner);
                 release.Set();
