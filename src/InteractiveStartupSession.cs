@@ -393,7 +393,9 @@ internal sealed class InteractiveStartupSession : IDisposable
             catch (InvalidOperationException) { }
             catch (IOException) { }
             // Closing the pipes unblocks the reader threads so the joins can finish.
-            child.StandardOutput.Close(); child.StandardError.Close();
+            // A child that never started has no pipes, and its locks are still released below.
+            try { child.StandardOutput.Close(); child.StandardError.Close(); }
+            catch (InvalidOperationException) { }
             if (outputReader != null) outputReader.Join(500);
             if (errorReader != null) errorReader.Join(500);
             child.Dispose(); child = null;

@@ -354,7 +354,7 @@ namespace Ralverix.Update
             {
                 try { child.StandardInput.Close(); } catch (InvalidOperationException) { } catch (IOException) { }
                 // Closing the pipes unblocks the reader threads so the joins below can finish.
-                child.StandardOutput.Close(); child.StandardError.Close();
+                try { child.StandardOutput.Close(); child.StandardError.Close(); } catch (InvalidOperationException) { }
                 if (outputReader != null) outputReader.Join(500);
                 if (errorReader != null) errorReader.Join(500);
                 child.Dispose(); child = null;

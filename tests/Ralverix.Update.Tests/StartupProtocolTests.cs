@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -49,25 +51,48 @@ namespace Ralverix.Update.Tests
             Assert.False(InteractiveStartupSession.Supports(Release("Client/Ralverix.Client.exe", "Client/Ralverix.Client.dll"), config));
         }
 
+        private static Release ClientFolder(string root, string exe, string configFields)
+        {
+            var files = new Dictionary<string, string> {
+                { "Client/Ralverix.Client.exe", exe }, { "Client/Ralverix.Client.dll", "dll" },
+                { "Client/Ralverix.Startup.config", "{\"protocol\":1,\"clientSha256\":\"" + Format.Hash(new byte[] { 100, 108, 108 }) + "\",\"interactiveProtocol\":2" + configFields + "}" } };
+            var release = new Release { version = 1, files = new List<Asset> { new Asset { path = "GameData/a.dat", sha256 = DllHash, size = 1 } } };
+            Directory.CreateDirectory(Path.Combine(root, "Client"));
+            foreach (var file in files)
+            {
+                File.WriteAllText(Path.Combine(root, file.Key), file.Value);
+                release.files.Add(new Asset { path = file.Key, size = file.Value.Length, sha256 = Format.HashFile(Path.Combine(root, file.Key)) });
+            }
+            return release;
+        }
+
         [Fact]
         public void TheSessionReadsDeferredWindowFromTheCheckedConfig()
         {
             string root = Path.Combine(Path.GetTempPath(), "ralverix-" + Guid.NewGuid().ToString("N"));
-            var files = new Dictionary<string, string> {
-                { "Client/Ralverix.Client.exe", "exe" }, { "Client/Ralverix.Client.dll", "dll" },
-                { "Client/Ralverix.Startup.config", "{\"protocol\":1,\"clientSha256\":\"" + Format.Hash(new byte[] { 100, 108, 108 }) + "\",\"interactiveProtocol\":2,\"deferredWindow\":true}" } };
-            var release = new Release { version = 1, files = new List<Asset> { new Asset { path = "GameData/a.dat", sha256 = DllHash, size = 1 } } };
-            Directory.CreateDirectory(Path.Combine(root, "Client"));
             try
             {
-                foreach (var file in files)
-                {
-                    File.WriteAllText(Path.Combine(root, file.Key), file.Value);
-                    release.files.Add(new Asset { path = file.Key, size = file.Value.Length, sha256 = Format.HashFile(Path.Combine(root, file.Key)) });
-                }
+                var release = ClientFolder(root, "exe", ",\"deferredWindow\":true");
                 using (var session = new InteractiveStartupSession(root, release, null, CancellationToken.None)) Assert.True(session.DeferredWindow);
                 File.WriteAllText(Path.Combine(root, "Client/Ralverix.Client.exe"), "EXE");
                 Assert.Throws<InvalidDataException>(() => new InteractiveStartupSession(root, release, null, CancellationToken.None));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void DisposeReleasesTheClientFilesWhenTheClientCannotStart()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "ralverix-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                // The client's preparation succeeds, then its launch is blocked.
+                var release = ClientFolder(root, "#!/bin/sh\nchmod -x \"$0\"\n", "");
+                using (var chmod = Process.Start("chmod", "+x " + Path.Combine(root, "Client/Ralverix.Client.exe"))) chmod.WaitForExit();
+                var session = new InteractiveStartupSession(root, release, null, CancellationToken.None);
+                Assert.Throws<Win32Exception>(() => session.Start("Client/Ralverix.Client.exe", "", CancellationToken.None));
+                session.Dispose();
+                using (File.Open(Path.Combine(root, "Client/Ralverix.Client.dll"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             }
             finally { Directory.Delete(root, true); }
         }
