@@ -36,13 +36,13 @@ namespace Ralverix.Update
                 string self = Assembly.GetExecutingAssembly().Location;
                 // The installer name or --install skips the self-copy and opens the install window
                 // directly.
-                bool verbatim = Path.GetFileName(self).Equals("ralverixkurulum.exe", StringComparison.OrdinalIgnoreCase) || args.Contains("--install");
+                bool installerStarted = Path.GetFileName(self).Equals("ralverixkurulum.exe", StringComparison.OrdinalIgnoreCase) || args.Contains("--install");
                 // Only these two switches reach the relaunched process, and all other arguments
                 // are dropped.
                 string forwarded = string.Join(" ", args.Where(a =>
                     a == "--resume-google" || a == "--ui-smoke"));
 
-                if (!verbatim && args.Contains("--verify"))
+                if (!installerStarted && args.Contains("--verify"))
                 {
                     // Verification runs in a separate hidden process chosen from the launcher
                     // folder, and this process waits for it to finish.
@@ -59,13 +59,13 @@ namespace Ralverix.Update
                 if (args.Length >= 2 && args[0] == "--run")
                 {
                     InitializeWindowsUi();
-                    string lastRoot = Path.GetFullPath(args[1]);
+                    string root = Path.GetFullPath(args[1]);
                     // Only one startup runs per data folder. A later launch brings the running one
                     // forward instead.
-                    using (var singleton = new StartupInstance(lastRoot))
+                    using (var singleton = new StartupInstance(root))
                     {
                         if (!singleton.IsOwner) { StartupInstance.FocusExisting(); return 0; }
-                        try { RunWithoutUpdaterWindow(lastRoot, forwarded); }
+                        try { RunWithoutUpdaterWindow(root, forwarded); }
                         catch (UpdateAlreadyRunningException)
                         {
                             if (!StartupInstance.FocusExisting()) MessageBox.Show("Ralverix zaten açılıyor. Lütfen bekleyin.", "Ralverix", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -73,7 +73,7 @@ namespace Ralverix.Update
                     }
                     return 0;
                 }
-                if (!verbatim)
+                if (!installerStarted)
                 {
                     string dataRoot = Path.GetDirectoryName(self);
                     string digest = Format.HashFile(self);
