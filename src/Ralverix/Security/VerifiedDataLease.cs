@@ -70,13 +70,13 @@ namespace Ralverix.Security
                 // The manifest key covers both roots, both client hashes and every name with its
                 // expected hash, one per line; a change to any of them gives a different key and
                 // pipe name.
-                var root = new StringBuilder(DataRoot.ToUpperInvariant()).Append('\n').Append(ClientRoot.ToUpperInvariant()).Append('\n').Append(ExeHash.ToUpperInvariant()).Append('\n').Append(DllHash.ToUpperInvariant()).Append('\n');
+                var manifest = new StringBuilder(DataRoot.ToUpperInvariant()).Append('\n').Append(ClientRoot.ToUpperInvariant()).Append('\n').Append(ExeHash.ToUpperInvariant()).Append('\n').Append(DllHash.ToUpperInvariant()).Append('\n');
                 var identity = new StringBuilder();
                 // The identity key ties each name to the volume serial, file index and length of
                 // the handle actually held, so a peer holding other files with equal contents does
                 // not match.
-                foreach (var e in Entries) { root.Append(e.Name).Append(':').Append(e.Expected).Append('\n'); identity.Append(e.Name).Append(':').Append(FileIdentity(e.Stream)).Append(':').Append(e.Stream.Length).Append('\n'); }
-                ManifestKey = Hash(Encoding.UTF8.GetBytes(root.ToString()));
+                foreach (var e in Entries) { manifest.Append(e.Name).Append(':').Append(e.Expected).Append('\n'); identity.Append(e.Name).Append(':').Append(FileIdentity(e.Stream)).Append(':').Append(e.Stream.Length).Append('\n'); }
+                ManifestKey = Hash(Encoding.UTF8.GetBytes(manifest.ToString()));
                 IdentityKey = Hash(Encoding.UTF8.GetBytes(identity.ToString()));
             }
             catch { Dispose(); throw; }
