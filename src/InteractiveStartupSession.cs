@@ -38,7 +38,7 @@ internal sealed class InteractiveStartupSession : IDisposable
     /// protocol failure also counts as a user cancel.
     /// </summary>
     internal bool UserCanceled { get { if (child != null && child.HasExited && outputReader != null) outputReader.Join(200); return canceled || child != null && child.HasExited && !failed; } }
-    internal static bool Supports(Release release, string? json) { bool ignored; return Supports(release, json, out ignored); }
+    internal static bool Supports(Release release, string? json) { return Supports(release, json, out _); }
     private static bool Supports(Release release, string? json, out bool deferredWindow)
     {
         deferredWindow = false;
@@ -50,7 +50,7 @@ internal sealed class InteractiveStartupSession : IDisposable
         {
             // Malformed or mistyped JSON yields false instead of throwing.
             var values = Format.Json().Deserialize<Dictionary<string, object?>>(json!);
-            if (!values.TryGetValue("interactiveProtocol", out var protocol) || !(protocol is int) || (int)protocol !=2 ||
+            if (!values.TryGetValue("interactiveProtocol", out var protocol) || !(protocol is int version) || version != 2 ||
                 !release.files.Any(a=>a.path=="Client/Ralverix.Client.exe") ||
                 !release.files.Any(a=>a.path.StartsWith("GameData/",StringComparison.OrdinalIgnoreCase))) return false;
             deferredWindow = values.TryGetValue("deferredWindow", out var value) && value is bool deferred && deferred;
@@ -109,9 +109,8 @@ internal sealed class InteractiveStartupSession : IDisposable
                 // This phase fills 0–20 percent; the third of six files reports 10.
                 if (report != null) report(new ProgressInfo { text = "İstemci denetleniyor: " + file.path, percent = ++index * 20 / Math.Max(1, files.Count) });
             }
-            bool openingWindow;
-            if (!Supports(release, capability, out openingWindow)) throw new InvalidDataException("İstemci tek pencere başlangıcını desteklemiyor.");
-            DeferredWindow = openingWindow;
+            if (!Supports(release, capability, out var deferredWindow)) throw new InvalidDataException("İstemci tek pencere başlangıcını desteklemiyor.");
+            DeferredWindow = deferredWindow;
         }
         catch { ReleaseLocks(); throw; }
     }
@@ -249,7 +248,7 @@ internal sealed class InteractiveStartupSession : IDisposable
         Send("VSC2 VERIFY");
         // Verification has no fixed business deadline for a valid full-size
         // data set, but WaitFor still observes client termination.
-        WaitFor(Verified, 7200000, cancel, true);
+        WaitFor(Verified, InteractiveVerificationProgress.HardTimeoutMs, cancel, true);
         using (var proof = CancellationTokenSource.CreateLinkedTokenSource(cancel))
         {
             // The whole proof has 60 s. Each TryReuse attempt may take up to 15 s, with 100 ms

@@ -87,8 +87,7 @@ namespace Ralverix.Update {
             try
             {
                 Dictionary<string, object> values = Format.Json().Deserialize<Dictionary<string, object>>(json);
-                object protocol, hash;
-                return values != null && values.TryGetValue("protocol", out protocol) && protocol is int && (int)protocol == 1 && values.TryGetValue("clientSha256", out hash) && hash is string && string.Equals((string)hash, dllHash, StringComparison.OrdinalIgnoreCase);
+                return values != null && values.TryGetValue("protocol", out var protocol) && protocol is int version && version == 1 && values.TryGetValue("clientSha256", out var hash) && hash is string text && string.Equals(text, dllHash, StringComparison.OrdinalIgnoreCase);
             }
             catch (ArgumentException) { return false; }
             catch (InvalidOperationException) { return false; }
