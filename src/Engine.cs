@@ -147,8 +147,7 @@ namespace Ralverix.Update
             Action<Action<ProgressInfo>, CancellationToken> checkPrerequisites)
         {
             if (HasRunningGame(root)) return Run(allowOffline);
-            UpdateResult launched = RunInteractive(allowOffline, launchArguments, checkPrerequisites);
-            return launched == null ? Run(allowOffline) : launched;
+            return RunInteractive(allowOffline, launchArguments, checkPrerequisites) ?? Run(allowOffline);
         }
         private UpdateResult RunInteractive(bool allowOffline, string launchArguments,
             Action<Action<ProgressInfo>, CancellationToken> checkPrerequisites)
