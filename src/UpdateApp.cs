@@ -53,10 +53,10 @@ namespace Ralverix.Update
             if (client == null || !StartupGuardSession.CapabilityMatches(json, client.sha256)) return false;
             try
             {
-                object value; var root = Format.Json().Deserialize<Dictionary<string, object>>(json);
+                object value; var values = Format.Json().Deserialize<Dictionary<string, object>>(json);
                 // The value must be exactly an int 2. A serializer that produces some other
                 // numeric type for this value would make the check fail.
-                return root.TryGetValue("interactiveProtocol", out value) && value is int && (int)value == 2 &&
+                return values.TryGetValue("interactiveProtocol", out value) && value is int protocol && protocol == 2 &&
                     release.files.Any(a => a.path == "Client/Ralverix.Client.exe") && release.files.Any(a => a.path.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase));
             }
             catch (ArgumentException) { return false; }
@@ -186,10 +186,10 @@ namespace Ralverix.Update
             string phase = info.text ?? "";
             string code = phase.StartsWith("İndiriliyor", StringComparison.Ordinal) ? "downloading" :
                 phase.StartsWith("Yerleştiriliyor", StringComparison.Ordinal) ? "installing" : "checking";
-            // The loop runs at most once, so the text is trimmed to 1536 characters. The while
-            // loop below then removes one character at a time until the UTF-8 payload fits in 2048
-            // bytes, since non-ASCII characters can take several bytes each.
-            for (; phase.Length > 1536; phase = phase.Substring(0, 1536)) { }
+            // The text is trimmed to 1536 characters. The loop below then removes one character
+            // at a time until the UTF-8 payload fits in 2048 bytes, since non-ASCII characters
+            // can take several bytes each.
+            if (phase.Length > 1536) phase = phase.Substring(0, 1536);
             while (Encoding.UTF8.GetByteCount(code + "\n" + phase) > 2048) phase = phase.Substring(0, phase.Length - 1);
             // The text is Base64-encoded so that newlines or spaces in it cannot break the
             // one-line, space-separated message. The percent is clamped to the range 0 to 100.
@@ -199,17 +199,17 @@ namespace Ralverix.Update
         internal void VerifyAndRelease(CancellationToken cancel)
         {
             RequireWaiting();
-            var runtime = release.files.Where(a => a.path.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase)).ToList();
+            var data = release.files.Where(a => a.path.StartsWith("GameData/", StringComparison.OrdinalIgnoreCase)).ToList();
             Asset exe = release.files.Single(a => a.path == "Client/Ralverix.Client.exe"), dll = release.files.Single(a => a.path == "Client/Ralverix.Client.dll");
             try
             {
-                lease = VerifiedDataLease.TryOpen(Path.Combine(root, "GameData"), runtime.ToDictionary(a => a.path.Substring("GameData/".Length), a => a.sha256, StringComparer.OrdinalIgnoreCase), Path.Combine(root, "Client"), exe.sha256, dll.sha256);
+                lease = VerifiedDataLease.TryOpen(Path.Combine(root, "GameData"), data.ToDictionary(a => a.path.Substring("GameData/".Length), a => a.sha256, StringComparer.OrdinalIgnoreCase), Path.Combine(root, "Client"), exe.sha256, dll.sha256);
             }
             catch (InvalidDataException) { throw new InteractiveVerificationException("Oyun dosyası kimliği doğrulanamadı."); }
             catch (IOException) { throw new InteractiveVerificationException("Oyun dosyaları doğrulama için açılamadı."); }
             catch (UnauthorizedAccessException) { throw new InteractiveVerificationException("Oyun dosyaları doğrulama için açılamadı."); }
             if (lease == null) throw new InteractiveVerificationException("Oyun dosyaları doğrulama için kilitlenemedi.");
-            var expected = runtime.ToDictionary(a => a.path.Substring("GameData/".Length), a => a.size, StringComparer.OrdinalIgnoreCase);
+            var expected = data.ToDictionary(a => a.path.Substring("GameData/".Length), a => a.size, StringComparer.OrdinalIgnoreCase);
             // Any file in the lease that is not in the release, or whose size differs from it,
             // rejects the handoff. This happens before the child is asked to verify anything.
             if (lease.Entries.Any(e => !expected.ContainsKey(e.Name) || e.Stream.Length != expected[e.Name]))
